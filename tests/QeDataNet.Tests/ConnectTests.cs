@@ -32,5 +32,13 @@ namespace QeDataNet.Tests
             web.Initialize("/app", app);
             Assert.Equal(plain.sConnection, web.sConnection);
         }
+    
+        [Fact]
+        public void WindowsLoginReachesTheDatabase()
+        {
+            SqlSelect sql = StandIn.ConnectWindows("windows");
+            sql.ExecCommand2("insert into patient (last_name) values ('Kent')");
+            Assert.Equal("Kent", sql.SimpleSelect("select last_name from patient").Rows[0][0]);
+        }
     }
 }
