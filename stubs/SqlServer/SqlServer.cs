@@ -482,6 +482,7 @@ namespace SqlServerStandIn
         {
             if (Regex.IsMatch(sql, @"^\s*CREATE\s+(PROC|TRIGGER)", RegexOptions.IgnoreCase))
                 return new[] { sql };
+            sql = Regex.Replace(sql, @"\s(SET\s+(FMTONLY|NO_BROWSETABLE)\s+(ON|OFF)\b)", ";$1", RegexOptions.IgnoreCase);  // SqlClient appends these unseparated
             List<string> statements = new List<string>();
             int start = 0;
             char quote = '\0';
