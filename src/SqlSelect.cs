@@ -147,7 +147,8 @@ namespace QeDataNet
             }
             catch (Exception e)
             {
-                if(e.Message.ToString().Trim() != "Be sure that the missing piece of information is recorded in Checklists.")
+                // the database's own message: Mono's SqlException.Message repeats it after a line break
+                if((e is SqlException ? ((SqlException)e).Errors[0].Message : e.Message).ToString().Trim() != "Be sure that the missing piece of information is recorded in Checklists.")
                     throw e;
                 else
                 {

@@ -16,16 +16,16 @@ namespace QeDataNet.Tests
         {
             TcpListener listener = SqlServerStandIn.Program.Start(0, Folder);
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            // Windows logins (a plain server name, and every look-up through sServer): gss-ntlmssp takes the credential from here.
+            string users = Path.Combine(Folder, "ntlm-users");
+            File.WriteAllText(users, "QEDATANET:tester:secret\n");
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", users);
         }
 
         public static string Login => "^SERVER=127.0.0.1," + Port + "^LOGIN=sa^PASSWORD=any";
 
-        // A plain server name: a Windows login, whose credential gss-ntlmssp takes from NTLM_USER_FILE.
         public static SqlSelect ConnectWindows(string database)
         {
-            string users = Path.Combine(Folder, "ntlm-users");
-            File.WriteAllText(users, "QEDATANET:tester:secret\n");
-            Environment.SetEnvironmentVariable("NTLM_USER_FILE", users);
             SqlSelect sql = new SqlSelect();
             sql.Initialize("127.0.0.1," + Port, database);
             return sql;
