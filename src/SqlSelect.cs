@@ -2784,7 +2784,7 @@ namespace QeDataNet
             try
             {
                 System.Net.Mail.SmtpClient sc = new System.Net.Mail.SmtpClient(SMTPserver);
-                sc.UseDefaultCredentials = true;
+                sc.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials; // what UseDefaultCredentials = true sets; Mono refuses that setter
 
                 if (toAddress.IndexOf(",") > -1 || toAddress.IndexOf(";") > -1)
                 {
@@ -2857,7 +2857,7 @@ namespace QeDataNet
             try
             {
                 System.Net.Mail.SmtpClient sc = new System.Net.Mail.SmtpClient(SMTPserver);
-                sc.UseDefaultCredentials = true;
+                sc.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials; // what UseDefaultCredentials = true sets; Mono refuses that setter
 
                 if (toAddress.IndexOf(",") > -1 || toAddress.IndexOf(";") > -1)
                 {
