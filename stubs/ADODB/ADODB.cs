@@ -50,7 +50,6 @@ namespace ADODB
         public void Open(object Source, object ActiveConnection, CursorTypeEnum CursorType, LockTypeEnum LockType, int Options)
         {
             Connection connection = (Connection)ActiveConnection;
-            this.ActiveConnection = connection;
             SqlCommand command = new SqlCommand(Source.ToString(), connection.SqlConnection);
             command.CommandTimeout = connection.CommandTimeout;
             table = new DataTable();
