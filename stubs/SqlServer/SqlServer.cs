@@ -235,8 +235,7 @@ namespace SqlServerStandIn
                 NonQuery("CREATE TABLE __procedures (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT)");
                 string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql"));
                 foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                    foreach (string statement in SplitBatch(batch))
-                        Statement(statement, new Dictionary<string, object>(), 0xFD);
+                    Statements(batch, new Dictionary<string, object>(), 0xFD);
                 reply.SetLength(0);
             }
         }
@@ -253,8 +252,7 @@ namespace SqlServerStandIn
         {
             try
             {
-                foreach (string statement in SplitBatch(sql))
-                    Statement(statement, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), 0xFD);
+                Statements(sql, new Dictionary<string, object>(), 0xFD);
                 Done(0xFD, 0, 0);
             }
             catch (Exception e)
@@ -284,8 +282,7 @@ namespace SqlServerStandIn
                 if (procedure == "sp_executesql")
                 {
                     foreach (KeyValuePair<string, object> p in parameters.Skip(2)) values[p.Key] = p.Value;
-                    foreach (string statement in SplitBatch(parameters[0].Value.ToString()))
-                        Statement(statement, values, 0xFF);
+                    Statements(parameters[0].Value.ToString(), values, 0xFF);
                 }
                 else
                 {
@@ -335,8 +332,7 @@ namespace SqlServerStandIn
                 if (statement == "" || Regex.IsMatch(statement, @"^(BEGIN|END|SET\s+NOCOUNT\b)", RegexOptions.IgnoreCase)) continue;
                 if (exec.Success)
                 {
-                    foreach (string inner in SplitBatch(values[exec.Groups[2].Value].ToString()))
-                        Statement(inner, new Dictionary<string, object>(), 0xFF);
+                    Statements(values[exec.Groups[2].Value].ToString(), new Dictionary<string, object>(), 0xFF);
                 }
                 else if (set.Success)
                 {
@@ -350,6 +346,12 @@ namespace SqlServerStandIn
                 }
             }
             return 0;
+        }
+
+        void Statements(string batch, Dictionary<string, object> values, byte doneToken)
+        {
+            foreach (string statement in SplitBatch(batch))
+                Statement(statement, values, doneToken);
         }
 
         // Runs one statement; a result set or the rows affected go to the reply, its DONE token is doneToken.
