@@ -21,6 +21,8 @@ CREATE TABLE cme_speaker (link int IDENTITY(1,1) PRIMARY KEY, ss_no varchar(50) 
 GO
 CREATE TABLE syslogin (link int IDENTITY(1,1) PRIMARY KEY, password varchar(255) NULL)
 GO
+CREATE TABLE syslogin_master (link int IDENTITY(1,1) PRIMARY KEY, password varchar(255) NULL)
+GO
 INSERT INTO sysmsl (npdbfolder) VALUES (NULL);
 INSERT INTO sysmsl2 (ITPPass, ITPPassChanged) VALUES (NULL, 0);
 INSERT INTO sysmsl3 (encryptSSN, npdbsqlfolder) VALUES (0, NULL)

@@ -3,8 +3,10 @@
 // in the folder it is given, a new one created from src/schema.sql (batches split on GO lines).
 // It speaks TDS as System.Data.SqlClient does (no TLS: PRELOGIN answers encryption NOT_SUP), lets
 // every SQL or Windows (SSPI) login in, and maps the T-SQL that QeDataNet's own statements use onto
-// SQLite. Procedures are kept by name; their bodies run a statement a line (or between semicolons):
-// EXEC(@x), SET @x = expr, RETURN expr and plain statements with the parameters bound.
+// SQLite; a three-part name <database>.dbo.<table> (or <database>..<table>) reaches that database's
+// file, attached under its name. Procedures are kept by name; their bodies run a statement a line
+// (or between semicolons): EXEC(@x), SET @x = expr, RETURN expr and plain statements with the
+// parameters bound.
 // It is no general SQL Server: only what the library's calls need.
 using System;
 using System.Collections.Generic;
@@ -75,7 +77,9 @@ namespace SqlServerStandIn
         readonly TcpClient client;
         readonly NetworkStream stream;
         readonly string dataFolder;
+        readonly HashSet<string> attached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         SqliteConnection db;
+        string database;
         int packetSize = 4096;
         bool fmtOnly, browse;
         MemoryStream reply = new MemoryStream();
@@ -85,7 +89,7 @@ namespace SqlServerStandIn
         {
             this.client = client;
             this.dataFolder = dataFolder;
-            stream = client.GetStream();
+            stream = client?.GetStream();
             w = new BinaryWriter(reply, Encoding.Unicode);
         }
 
@@ -224,6 +228,7 @@ namespace SqlServerStandIn
 
         void Open(string database)
         {
+            this.database = database;
             string file = Path.Combine(dataFolder, database + ".db");
             lock (CreateLock)
             {
@@ -471,7 +476,7 @@ namespace SqlServerStandIn
 
         SqliteCommand Command(string sql, Dictionary<string, object> values)
         {
-            SqliteCommand command = new SqliteCommand(Translate(sql), db);
+            SqliteCommand command = new SqliteCommand(Translate(OtherDatabases(sql)), db);
             foreach (Match m in Regex.Matches(command.CommandText, @"@\w+"))
                 if (values.ContainsKey(m.Value) && !command.Parameters.Contains(m.Value))
                     command.Parameters.Add(new SqliteParameter(m.Value, values[m.Value] is bool ? (object)((bool)values[m.Value] ? 1 : 0) : values[m.Value]));
@@ -479,6 +484,30 @@ namespace SqlServerStandIn
         }
 
         // ---- T-SQL onto SQLite ----
+
+        // <database>.dbo.<table> and <database>..<table> become <database>.<table>: that database's file,
+        // created from the schema when new as a login to it would create it, is attached under its name.
+        string OtherDatabases(string sql)
+        {
+            return Regex.Replace(sql, @"\[?(\w+)\]?\.(\[?dbo\]?)?\.\[?(\w+)\]?", m =>
+            {
+                string name = m.Groups[1].Value;
+                if (name.Equals(database, StringComparison.OrdinalIgnoreCase)) return m.Groups[3].Value;
+                if (!attached.Contains(name))
+                {
+                    Session creator = new Session(null, dataFolder);
+                    creator.Open(name);
+                    creator.db.Dispose();
+                    using (SqliteCommand attach = new SqliteCommand("ATTACH DATABASE @file AS \"" + name + "\"", db))
+                    {
+                        attach.Parameters.Add(new SqliteParameter("@file", Path.Combine(dataFolder, name + ".db")));
+                        attach.ExecuteNonQuery();
+                    }
+                    attached.Add(name);
+                }
+                return name + "." + m.Groups[3].Value;
+            }, RegexOptions.IgnoreCase);
+        }
 
         static IEnumerable<string> SplitBatch(string sql)
         {
