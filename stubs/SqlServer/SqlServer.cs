@@ -229,7 +229,7 @@ namespace SqlServerStandIn
         void Open(string database)
         {
             this.database = database;
-            string file = Path.Combine(dataFolder, database + ".db");
+            string file = FileOf(database);
             lock (CreateLock)
             {
                 bool create = !File.Exists(file);
@@ -243,6 +243,11 @@ namespace SqlServerStandIn
                     Statements(batch, new Dictionary<string, object>(), 0xFD);
                 reply.SetLength(0);
             }
+        }
+
+        string FileOf(string database)
+        {
+            return Path.Combine(dataFolder, database + ".db");
         }
 
         void NonQuery(string sql)
@@ -500,7 +505,7 @@ namespace SqlServerStandIn
                     creator.db.Dispose();
                     using (SqliteCommand attach = new SqliteCommand("ATTACH DATABASE @file AS \"" + name + "\"", db))
                     {
-                        attach.Parameters.Add(new SqliteParameter("@file", Path.Combine(dataFolder, name + ".db")));
+                        attach.Parameters.Add(new SqliteParameter("@file", FileOf(name)));
                         attach.ExecuteNonQuery();
                     }
                     attached.Add(name);
