@@ -65,7 +65,7 @@ namespace QeDataNet
                 lcConnectionString = lcConnectionString + "Password=" + lcPassword + ";";
                 lcConnectionString = lcConnectionString + "Initial Catalog=" + this.sDatabase.Trim() + ";";
                 lcConnectionString = lcConnectionString + "Data Source=" + this.sServer.Trim() + ";";
-                lcConnectionString = lcConnectionString + "Connection Timeout=" + iCommandTimeout.ToString() + ";";
+                lcConnectionString = lcConnectionString + "Connection Timeout=" + iConnectTimeout.ToString() + ";";
                 lcConnectionString = lcConnectionString + "Connection Lifetime=0";
 
                 sConnection = lcConnectionString;
@@ -294,7 +294,7 @@ namespace QeDataNet
             try
             {
                 if (lcSelectString.ToLower().IndexOf("ss_no") > 0
-                    && lcSelectString.ToLower().IndexOf("ss_no") < lcSelectString.ToLower().IndexOf("where")
+                    && (lcSelectString.ToLower().IndexOf("where") < 0 || lcSelectString.ToLower().IndexOf("ss_no") < lcSelectString.ToLower().IndexOf("where"))
                     && !loResult.EOF)
                     if (ifEncrypt(lcSrv, lcDB))
                     {
@@ -682,6 +682,7 @@ namespace QeDataNet
                         lcParamType=GetParameterType(tsParameters.Substring(0,tsParameters.IndexOf("|")));
                         tsParameters = tsParameters.Substring(tsParameters.IndexOf("|")+1);
                         lcName = tsParameters.Substring(0,tsParameters.IndexOf("|"));
+                        lnSize=0;
                         if ((lcName.Trim().Length>0)&&(Convert.ToInt32(lcName)>0))
                         {
                             lnSize = Convert.ToInt32(lcName);
@@ -961,7 +962,7 @@ namespace QeDataNet
             }
             else if (tcType.Equals("ADDBTIMESTAMP"))
             {
-                lcType=SqlDbType.Timestamp;
+                lcType=SqlDbType.DateTime;
             }
             else if (tcType.Equals("ADEMPTY"))
             {
@@ -997,7 +998,7 @@ namespace QeDataNet
             }
             else if (tcType.Equals("ADSINGLE"))
             {
-                lcType=SqlDbType.SmallInt;
+                lcType=SqlDbType.Real;
             }
             else if (tcType.Equals("ADSMALLINT"))
             {
@@ -2188,6 +2189,7 @@ namespace QeDataNet
                     }
                     req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(httpPath + fileName);
                     resp = (System.Net.HttpWebResponse)req.GetResponse();
+                    resp.Close();
                 }
                 catch (Exception e)
                 {
@@ -2522,7 +2524,7 @@ namespace QeDataNet
             char[] splitter = { ',' };
 
             String[] lname = left_part.Split(splitter);
-            String[] rvalue = right_part.Split(splitter);
+            String[] rvalue = System.Text.RegularExpressions.Regex.Split(right_part, ",(?=(?:[^']*'[^']*')*[^']*$)");
 
             right_part = "(";
             for (int i = 0; i < lname.Length; i++)
@@ -2573,7 +2575,7 @@ namespace QeDataNet
             char[] splitter = { ',' };
 
             String[] lname = left_part.Split(splitter);
-            String[] rvalue = right_part.Split(splitter);
+            String[] rvalue = System.Text.RegularExpressions.Regex.Split(right_part, ",(?=(?:[^']*'[^']*')*[^']*$)");
 
             right_part = "(";
             for (int i = 0; i < lname.Length; i++)
@@ -2672,7 +2674,8 @@ namespace QeDataNet
                     sql = "";
                     if (ifencrdecr == "1")
                     {
-                        sql = "update patient set ss_no = '" + enc.encryptToHex(ds.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds.Rows[i]["link"].ToString().Trim();
+                        if (ds.Rows[i]["ss_no"].ToString().Trim().Length != 32)
+                            sql = "update patient set ss_no = '" + enc.encryptToHex(ds.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds.Rows[i]["link"].ToString().Trim();
                     }
                     else if (ifencrdecr == "0")
                     {
@@ -2694,7 +2697,8 @@ namespace QeDataNet
                     sql = "";
                     if (ifencrdecr == "1")
                     {
-                        sql = "update drname set ss_no = '" + enc.encryptToHex(ds2.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds2.Rows[i]["link"].ToString().Trim();
+                        if (ds2.Rows[i]["ss_no"].ToString().Trim().Length != 32)
+                            sql = "update drname set ss_no = '" + enc.encryptToHex(ds2.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds2.Rows[i]["link"].ToString().Trim();
                     }
                     else if (ifencrdecr == "0")
                     {
@@ -2717,7 +2721,8 @@ namespace QeDataNet
                     sql = "";
                     if (ifencrdecr == "1")
                     {
-                       sql = "update stfstatu set ss_no = '" + enc.encryptToHex(ds3.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds3.Rows[i]["link"].ToString().Trim();
+                       if (ds3.Rows[i]["ss_no"].ToString().Trim().Length != 32)
+                           sql = "update stfstatu set ss_no = '" + enc.encryptToHex(ds3.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds3.Rows[i]["link"].ToString().Trim();
                     }
                     else if (ifencrdecr == "0")
                     {
@@ -2740,7 +2745,8 @@ namespace QeDataNet
                     sql = "";
                     if (ifencrdecr == "1")
                     {
-                        sql = "update cme_speaker set ss_no = '" + enc.encryptToHex(ds4.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds4.Rows[i]["link"].ToString().Trim();
+                        if (ds4.Rows[i]["ss_no"].ToString().Trim().Length != 32)
+                            sql = "update cme_speaker set ss_no = '" + enc.encryptToHex(ds4.Rows[i]["ss_no"].ToString().Trim()) + "' where link = " + ds4.Rows[i]["link"].ToString().Trim();
                     }
                     else if (ifencrdecr == "0")
                     {
@@ -2768,6 +2774,7 @@ namespace QeDataNet
                 myCommand2.Dispose();
                 myCommand3.SelectCommand.Connection.Close();
                 myCommand3.Dispose();
+                loConnection.Close();
             }
             catch (Exception e)
             {

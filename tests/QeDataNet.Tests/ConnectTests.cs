@@ -17,7 +17,7 @@ namespace QeDataNet.Tests
             SqlSelect login = new SqlSelect();
             login.Initialize("^SERVER=127.0.0.1,1533^LOGIN=sa^PASSWORD=pw", "echo", 15, 60);
             Assert.Equal("127.0.0.1,1533", login.sServer);
-            Assert.Equal("Persist Security Info=True;User ID=sa;Password=pw;Initial Catalog=echo;Data Source=127.0.0.1,1533;Connection Timeout=60;Connection Lifetime=0", login.sConnection);
+            Assert.Equal("Persist Security Info=True;User ID=sa;Password=pw;Initial Catalog=echo;Data Source=127.0.0.1,1533;Connection Timeout=15;Connection Lifetime=0", login.sConnection);
             Assert.Equal("Persist Security Info=True;User ID=sa;Password=pw;Initial Catalog=echo;Data Source=127.0.0.1,1533;Connect Timeout=10", login.GetConnectString("^SERVER=127.0.0.1,1533^LOGIN=sa^PASSWORD=pw", "echo", 1));
 
             string app = Path.Combine(Path.GetTempPath(), "qedatanet-app-" + Path.GetRandomFileName());
@@ -25,7 +25,7 @@ namespace QeDataNet.Tests
             File.WriteAllText(Path.Combine(app, "web.config"), "<configuration><appSettings><add key=\"SQLAuth\" value=\"^SERVER=127.0.0.1,1533^LOGIN=sa^PASSWORD=pw\" /><add key=\"Database\" value=\"echo\" /></appSettings></configuration>");
             SqlSelect web = new SqlSelect();
             web.Initialize("/app", app);
-            Assert.Equal(login.sConnection.Replace("Connection Timeout=60", "Connection Timeout=300"), web.sConnection);
+            Assert.Equal(login.sConnection.Replace("Connection Timeout=15", "Connection Timeout=30"), web.sConnection);
             Assert.Equal("Provider=SQLOLEDB.1;" + login.GetConnectString("^SERVER=127.0.0.1,1533^LOGIN=sa^PASSWORD=pw", "echo", 1), web.GetConnectString("/app", app));
 
             File.WriteAllText(Path.Combine(app, "web.config"), "<configuration><appSettings><add key=\"SQLAuth\" value=\"dbhost\" /><add key=\"Database\" value=\"echo\" /></appSettings></configuration>");
