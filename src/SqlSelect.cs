@@ -663,7 +663,7 @@ namespace QeDataNet
                 {
                     myCommand.CommandTimeout = tnTimeout;
                 }
-                String lcName="";
+                String lcSize="";
                 String lcValue="";
                 String lcParam="";
                 SqlDbType lcType;
@@ -681,11 +681,11 @@ namespace QeDataNet
 
                         lcParamType=GetParameterType(tsParameters.Substring(0,tsParameters.IndexOf("|")));
                         tsParameters = tsParameters.Substring(tsParameters.IndexOf("|")+1);
-                        lcName = tsParameters.Substring(0,tsParameters.IndexOf("|"));
+                        lcSize = tsParameters.Substring(0,tsParameters.IndexOf("|"));
                         lnSize=0;
-                        if ((lcName.Trim().Length>0)&&(Convert.ToInt32(lcName)>0))
+                        if ((lcSize.Trim().Length>0)&&(Convert.ToInt32(lcSize)>0))
                         {
-                            lnSize = Convert.ToInt32(lcName);
+                            lnSize = Convert.ToInt32(lcSize);
                         }
                         tsParameters = tsParameters.Substring(tsParameters.IndexOf("|")+1);
                         if (tsParameters.IndexOf("|")>-1)
@@ -1084,9 +1084,9 @@ namespace QeDataNet
 
         private String QueryOtherData(String OtherData, String token)
         {
-            String retVal="";
+            String rest="";
             String otherReturn="";
-            String tmp = OtherData;
+            String original = OtherData;
             OtherData = OtherData.Trim().ToUpper();
             token = "^" + token.Trim().ToUpper();
             int tokenLoc = OtherData.IndexOf(token);
@@ -1094,15 +1094,15 @@ namespace QeDataNet
             {
                 if (tokenLoc+token.Length<OtherData.Length)
                 {
-                    retVal = tmp.Substring(tokenLoc+token.Length+1);
-                    tokenLoc=retVal.IndexOf("^");
+                    rest = original.Substring(tokenLoc+token.Length+1);
+                    tokenLoc=rest.IndexOf("^");
                     if (tokenLoc>0)
                     {
-                        otherReturn = retVal.Substring(0, tokenLoc);
+                        otherReturn = rest.Substring(0, tokenLoc);
                     }
                     else
                     {
-                        otherReturn = retVal;
+                        otherReturn = rest;
                     }
                 }
             }
@@ -1112,12 +1112,12 @@ namespace QeDataNet
         public String GetConnectString(String virtualPath, String physPath, int type)
         {
             String retVal = "";
-            String SqlServer = "Provider=SQLOLEDB.1;";
+            String lcProvider = "Provider=SQLOLEDB.1;";
             
             if (type == 1)
             {
                 //No provider in ADO
-                SqlServer = "";
+                lcProvider = "";
             }
 
             
@@ -1137,7 +1137,7 @@ namespace QeDataNet
                 {
                     String lcLogin = QueryOtherData(loOtherData, "LOGIN");
                     String lcPassword = QueryOtherData(loOtherData, "PASSWORD");
-                    retVal = SqlServer + "Persist Security Info=True;User ID=" + lcLogin + ";";
+                    retVal = lcProvider + "Persist Security Info=True;User ID=" + lcLogin + ";";
                     retVal = retVal + "Password=" + lcPassword + ";";
                     retVal = retVal + "Initial Catalog=" + d.Trim() + ";";
                     retVal = retVal + "Data Source=" + lcServer.Trim() + ";";
@@ -1145,7 +1145,7 @@ namespace QeDataNet
                 }
                 else
                 {
-                    retVal = SqlServer + "Integrated Security=SSPI;Persist Security Info=False;Initial Catalog=" + d.Trim() + ";";
+                    retVal = lcProvider + "Integrated Security=SSPI;Persist Security Info=False;Initial Catalog=" + d.Trim() + ";";
                     retVal = retVal + "Data Source=" + p.Trim() + ";Connect Timeout=10";
                 }
             }
@@ -1156,7 +1156,7 @@ namespace QeDataNet
                 if (type == 1)
                 {
                     //No provider in ADO
-                    SqlServer = "";
+                    lcProvider = "";
                 }
                 String loOtherData = Back(virtualPath);
                 String lcServer = QueryOtherData(loOtherData, "SERVER");
@@ -1170,7 +1170,7 @@ namespace QeDataNet
                 {
                     String lcLogin = QueryOtherData(loOtherData, "LOGIN");
                     String lcPassword = QueryOtherData(loOtherData, "PASSWORD");
-                    retVal = SqlServer + "Persist Security Info=True;User ID=" + lcLogin + ";";
+                    retVal = lcProvider + "Persist Security Info=True;User ID=" + lcLogin + ";";
                     retVal = retVal + "Password=" + lcPassword + ";";
                     retVal = retVal + "Initial Catalog=" + d.Trim() + ";";
                     retVal = retVal + "Data Source=" + lcServer.Trim() + ";";
@@ -1178,7 +1178,7 @@ namespace QeDataNet
                 }
                 else
                 {
-                    retVal = SqlServer + "Integrated Security=SSPI;Persist Security Info=False;Initial Catalog=" + d.Trim() + ";";
+                    retVal = lcProvider + "Integrated Security=SSPI;Persist Security Info=False;Initial Catalog=" + d.Trim() + ";";
                     retVal = retVal + "Data Source=" + p.Trim() + ";Connect Timeout=10";
                 }
             }
@@ -1566,8 +1566,8 @@ namespace QeDataNet
                             try
                             {
                                 int jj = nextField.IndexOf("=");
-                                String nextFieldTable = nextField.Substring(0, jj).Trim();
-                                postvalue = loRecordset.Fields[nextFieldTable].ToString(); // see if fieldname= value is comma delimited set of next fields.    Erroneous but needed.
+                                String nextTableField = nextField.Substring(0, jj).Trim();
+                                postvalue = loRecordset.Fields[nextTableField].ToString(); // see if fieldname= value is comma delimited set of next fields.    Erroneous but needed.
                                 break;
                             }
                             catch
@@ -1812,7 +1812,7 @@ namespace QeDataNet
             String m_dr_id = "";
             String m_patient = "";
             Boolean passed_delete_patient = false;
-            int temp_conut = loRecordset.Fields.Count;
+            int field_count = loRecordset.Fields.Count;
 
             SqlConnection oConnection;
 
@@ -1835,7 +1835,7 @@ namespace QeDataNet
                         value = "";
                     }
 
-                    for (int i = 0; i < temp_conut; i++)
+                    for (int i = 0; i < field_count; i++)
                     {
 
                         if (loRecordset.Fields[i].Value.ToString().Trim().Length > 0)
@@ -1992,7 +1992,7 @@ namespace QeDataNet
                             dr_id = loRecordset.Fields["dr_id"].Value.ToString();
                     }
                     int j3 = -1;
-                    String patientTableName = "l_patient";
+                    String patientFieldName = "l_patient";
                     if(SQL.IndexOf("L_PATIENT") > -1)
                     {
                         j3 = SQL.IndexOf("L_PATIENT");
@@ -2000,12 +2000,12 @@ namespace QeDataNet
                     else if(SQL.IndexOf("L_SF_POP") > -1)
                     {
                         j3 = SQL.IndexOf("L_SF_POP");
-                        patientTableName = "l_sf_pop";
+                        patientFieldName = "l_sf_pop";
                     }
                     String patient = "";
                     if (j3 > -1)
                     {
-                        loRecordset = (ADODB.Recordset)SimpleSelect(server, database, "select " + patientTableName + " as l_patient from " + table + " where link=" + llRet);
+                        loRecordset = (ADODB.Recordset)SimpleSelect(server, database, "select " + patientFieldName + " as l_patient from " + table + " where link=" + llRet);
                         if (!loRecordset.EOF)
                             patient = loRecordset.Fields["l_patient"].Value.ToString().Trim();
                     }
@@ -2419,17 +2419,17 @@ namespace QeDataNet
                     newPass = "\"" + System.Text.RegularExpressions.Regex.Replace(newPass, @"(\\+)$", "$1$1") + "\"";
                 }
 
-                System.Diagnostics.Process jeSlog = new System.Diagnostics.Process();
+                System.Diagnostics.Process jeProcess = new System.Diagnostics.Process();
                 System.Diagnostics.ProcessStartInfo jeParams = new System.Diagnostics.ProcessStartInfo();
                 jeParams.WorkingDirectory = itp_dir;
                 jeParams.UseShellExecute = false;
                 jeParams.CreateNoWindow = true;
                 jeParams.FileName = "java";
                 jeParams.Arguments = "Encode " + newPass;
-                jeSlog.StartInfo = jeParams;
-                jeSlog.Start();
-                jeSlog.WaitForExit();
-                retStr = jeSlog.ExitCode.ToString();
+                jeProcess.StartInfo = jeParams;
+                jeProcess.Start();
+                jeProcess.WaitForExit();
+                retStr = jeProcess.ExitCode.ToString();
 
                 string err_desc;
                 if (retStr != "0")
@@ -2500,11 +2500,11 @@ namespace QeDataNet
                 int d = lcSQL.ToLower().IndexOf("ss_no='");
                 String prior = lcSQL.Substring(0, d + 6);
                 String rest = lcSQL.Substring(d + 7);
-                String iRet = rest.Substring(0, rest.IndexOf("'"));
-                if (iRet.Trim() != "")
-                    prior = prior + "'" + enc.encryptToHex(iRet) + "'";
+                String lvstr = rest.Substring(0, rest.IndexOf("'"));
+                if (lvstr.Trim() != "")
+                    prior = prior + "'" + enc.encryptToHex(lvstr) + "'";
                 else
-                    prior = prior + "'" + iRet + "'";
+                    prior = prior + "'" + lvstr + "'";
                 rest = rest.Substring(rest.IndexOf("'") + 1);
                 prior = prior + rest;
                 lcSQL = prior;
@@ -2554,8 +2554,8 @@ namespace QeDataNet
                 int d = lcSQL.ToLower().IndexOf("password='");
                 String prior = lcSQL.Substring(0, d + 9);
                 String rest = lcSQL.Substring(d + 10);
-                String iRet = rest.Substring(0, rest.IndexOf("'"));
-                prior = prior + "'" + enc.encryptToHex(iRet) + "'";
+                String lvstr = rest.Substring(0, rest.IndexOf("'"));
+                prior = prior + "'" + enc.encryptToHex(lvstr) + "'";
                 rest = rest.Substring(rest.IndexOf("'") + 1);
                 prior = prior + rest;
                 lcSQL = prior;
