@@ -148,7 +148,7 @@ namespace QeDataNet
             catch (Exception e)
             {
                 // the database's own message: Mono's SqlException.Message repeats it after a line break
-                if((e is SqlException ? ((SqlException)e).Errors[0].Message : e.Message).ToString().Trim() != "Be sure that the missing piece of information is recorded in Checklists.")
+                if((e is SqlException ? ((SqlException)e).Errors[0].Message : e.Message).Trim() != "Be sure that the missing piece of information is recorded in Checklists.")
                     throw e;
                 else
                 {
@@ -502,7 +502,7 @@ namespace QeDataNet
             {
                 myDataAdapter.FillSchema(myDataSet, SchemaType.Mapped, "AnyNameWorks");
                 myDataAdapter.Fill(myDataSet, "AnyNameWorks");
-                myDataAdapter = (SqlDataAdapter)(new SqlCommandBuilder(myDataAdapter).DataAdapter);
+                myDataAdapter = new SqlCommandBuilder(myDataAdapter).DataAdapter;
                 DataTable dtObject = myDataSet.Tables["AnyNameWorks"];
                 Utility.MergeDataTableChanges(dtObject, dtAddsAndChanges, sIdentityFieldName);
                 myDataAdapter.Update(myDataSet, "AnyNameWorks");
@@ -1840,20 +1840,20 @@ namespace QeDataNet
 
                         if (loRecordset.Fields[i].Value.ToString().Trim().Length > 0)
                         {
-                            field = loRecordset.Fields[i].Name.ToString().Trim();
+                            field = loRecordset.Fields[i].Name.Trim();
                             String field_value = loRecordset.Fields[i].Value.ToString().Trim();
                             if ((field.ToLower().Trim() == "ss_no") && ifEncrypt(server, database))
                                 if (field_value.Trim() != "" && field_value.Length < 32) { field_value = encryptToHex(field_value); }
                             m_change = m_change + field + "=" + field_value + ",";
                         }
-                        if (loRecordset.Fields[i].Name.ToString().ToUpper().Trim() == "DR_ID")
+                        if (loRecordset.Fields[i].Name.ToUpper().Trim() == "DR_ID")
                             m_dr_id = loRecordset.Fields[i].Value.ToString();
-                        if (loRecordset.Fields[i].Name.ToString().ToUpper().Trim() == "L_PATIENT")
+                        if (loRecordset.Fields[i].Name.ToUpper().Trim() == "L_PATIENT")
                         {
                             m_patient = loRecordset.Fields[i].Value.ToString().Trim();
                             passed_delete_patient = true;
                         }
-                        if (loRecordset.Fields[i].Name.ToString().ToUpper().Trim() == "L_SF_POP")	// Hack L_SF_POP == L_PATIENT
+                        if (loRecordset.Fields[i].Name.ToUpper().Trim() == "L_SF_POP")	// Hack L_SF_POP == L_PATIENT
                         {
                             if (!passed_delete_patient)
                                 m_patient = loRecordset.Fields[i].Value.ToString().Trim();
@@ -2230,7 +2230,7 @@ namespace QeDataNet
 
                     di = new DirectoryInfo(path);
 
-                    FileInfo[] rgFiles = di.GetFiles();
+                    di.GetFiles();
                 }
                 catch (Exception e)
                 {
@@ -2437,8 +2437,6 @@ namespace QeDataNet
                     try
                     {
                         cmd = new SqlCommand("select descript from npdb_itp_errors where code = " + retStr, conn);
-                        err_desc = "";
-
                         err_desc = (string)cmd.ExecuteScalar();
                         cmd = null;
 
@@ -2621,9 +2619,7 @@ namespace QeDataNet
         public String encryptToHex(String inStr)
         {
             HLSCryptoNet.AES aesRij = new HLSCryptoNet.AES();
-            String retVal = aesRij.encryptToHex(inStr);
-
-            return retVal;
+            return aesRij.encryptToHex(inStr);
         }
         public String decryptHex(String hexString)
         {
@@ -2778,8 +2774,7 @@ namespace QeDataNet
             }
             catch (Exception e)
             {
-                String tmp = llRet;
-                llRet = tmp + "Error occured..." + e.Message.ToString() + " <br> while trying to run<br>" + sql;
+                llRet = llRet + "Error occured..." + e.Message + " <br> while trying to run<br>" + sql;
             }
 
             return llRet;
