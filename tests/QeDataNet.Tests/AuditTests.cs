@@ -18,12 +18,12 @@ namespace QeDataNet.Tests
         public void AuditedCallsWithASqlLoginWriteOneRowPerChange()
         {
             SqlSelect sql = new SqlSelect();
-            sql.ExecCommand2(StandIn.Login, "j11", "insert into drname (dr_id, last_name, ss_no) values ('D1', 'Cole', '111')");
+            sql.ExecCommand2(StandIn.Login, "audit", "insert into drname (dr_id, last_name, ss_no) values ('D1', 'Cole', '111')");
 
-            sql.ExecCommand2_Audit("AB", StandIn.Login, "j11", "update drname set last_name = 'Cook', ss_no = '222' where link = 1");
-            int link = sql.Insert_Record_Audit("AB", StandIn.Login, "j11", "insert into drname (dr_id, last_name) values ('D2', 'Dunn')");
-            sql.ExecCommand2_Audit("AB", StandIn.Login, "j11", "delete from drname where link = " + link);
-            sql.UpdateTable_Audit("CD", StandIn.Login, "j11", "update drname set last_name = 'Cobb' where link = 1");
+            sql.ExecCommand2_Audit("AB", StandIn.Login, "audit", "update drname set last_name = 'Cook', ss_no = '222' where link = 1");
+            int link = sql.Insert_Record_Audit("AB", StandIn.Login, "audit", "insert into drname (dr_id, last_name) values ('D2', 'Dunn')");
+            sql.ExecCommand2_Audit("AB", StandIn.Login, "audit", "delete from drname where link = " + link);
+            sql.UpdateTable_Audit("CD", StandIn.Login, "audit", "update drname set last_name = 'Cobb' where link = 1");
 
             Assert.Equal(new[] {
                 "DRNAME,1,last_name,E,\rCole\rCook,D1,AB",
@@ -36,7 +36,7 @@ namespace QeDataNet.Tests
         [Fact]
         public void InstanceAuditCallsLookUpThroughTheWindowsLogin()
         {
-            SqlSelect sql = StandIn.Connect("j11instance");
+            SqlSelect sql = StandIn.Connect("auditinstance");
             sql.ExecCommand2("insert into drname (dr_id, last_name) values ('D1', 'Cole')");
 
             sql.ExecCommand2_Audit("EF", "update drname set last_name = 'Cook' where link = 1");
@@ -58,16 +58,16 @@ namespace QeDataNet.Tests
         public void FailedStatementIsAuditedOnlyForTheChecklistReminder()
         {
             SqlSelect sql = new SqlSelect();
-            sql.ExecCommand2(StandIn.Login, "j11errors", "insert into drname (dr_id, last_name) values ('D1', 'Cole')");
+            sql.ExecCommand2(StandIn.Login, "auditerrors", "insert into drname (dr_id, last_name) values ('D1', 'Cole')");
             // The database refuses the update with the reminder (the stand-in runs the trigger on SQLite).
-            sql.ExecCommand2(StandIn.Login, "j11errors", "CREATE TRIGGER reminder BEFORE UPDATE ON drname WHEN NEW.last_name = 'Cook' " +
+            sql.ExecCommand2(StandIn.Login, "auditerrors", "CREATE TRIGGER reminder BEFORE UPDATE ON drname WHEN NEW.last_name = 'Cook' " +
                 "BEGIN SELECT RAISE(ABORT, 'Be sure that the missing piece of information is recorded in Checklists.'); END");
 
             SqlException reminder = Assert.Throws<SqlException>(() =>
-                sql.ExecCommand2_Audit("GH", StandIn.Login, "j11errors", "update drname set last_name = 'Cook' where link = 1"));
+                sql.ExecCommand2_Audit("GH", StandIn.Login, "auditerrors", "update drname set last_name = 'Cook' where link = 1"));
             Assert.Equal("Be sure that the missing piece of information is recorded in Checklists.", reminder.Errors[0].Message);
             Assert.Throws<SqlException>(() =>
-                sql.ExecCommand2_Audit("GH", StandIn.Login, "j11errors", "update drname set no_such_field = 'x' where link = 1"));
+                sql.ExecCommand2_Audit("GH", StandIn.Login, "auditerrors", "update drname set no_such_field = 'x' where link = 1"));
 
             Assert.Equal(new[] { "DRNAME,1,last_name,E,\rCole\rCook,D1,GH" }, AuditRows(sql));
         }

@@ -10,9 +10,9 @@ namespace QeDataNet.Tests
         [Fact]
         public void SsnIsEncryptedWhenStoredAndDecryptedWhenRead()
         {
-            SqlSelect sql = StandIn.Connect("j12");
+            SqlSelect sql = StandIn.Connect("ssn");
             sql.ExecCommand2("update sysmsl3 set encryptSSN = 1");
-            Assert.True(sql.ifEncrypt(StandIn.Login, "j12"));
+            Assert.True(sql.ifEncrypt(StandIn.Login, "ssn"));
             sql.ExecCommand2("insert into patient (last_name, ss_no) values ('Lane, Ann', '123-45-6789')");
             Assert.Equal("123-45-6789", sql.decryptHex((string)sql.SimpleSelect("select ss_no as stored from patient").Rows[0][0]));
             Assert.Equal("Lane, Ann", sql.SimpleSelect("select last_name from patient").Rows[0][0]);
@@ -22,9 +22,9 @@ namespace QeDataNet.Tests
             Assert.Equal(32, stored.Length);
             Assert.Equal("987-65-4321", sql.decryptHex(stored));
             Assert.Equal("987-65-4321", sql.SimpleSelect("select link, ss_no from patient").Rows[0]["ss_no"]);
-            ADODB.Recordset rs = (ADODB.Recordset)sql.SimpleSelect(StandIn.Login, "j12", "select ss_no from patient where link = 1");
+            ADODB.Recordset rs = (ADODB.Recordset)sql.SimpleSelect(StandIn.Login, "ssn", "select ss_no from patient where link = 1");
             Assert.Equal("987-65-4321", rs.Fields["ss_no"].Value);
-            rs = (ADODB.Recordset)sql.SimpleSelect(StandIn.Login, "j12", "select ss_no from patient");
+            rs = (ADODB.Recordset)sql.SimpleSelect(StandIn.Login, "ssn", "select ss_no from patient");
             Assert.Equal("987-65-4321", rs.Fields["ss_no"].Value);
             Assert.Equal(1, sql.SimpleSelect("select link from patient where ss_no = '987-65-4321'").Rows.Count);
         }
@@ -32,7 +32,7 @@ namespace QeDataNet.Tests
         [Fact]
         public void EncrDecrSwitchesEveryStoredSsn()
         {
-            SqlSelect sql = StandIn.Connect("j12bulk");
+            SqlSelect sql = StandIn.Connect("ssnbulk");
             string[] tables = { "patient", "drname", "stfstatu", "cme_speaker" };
             foreach (string table in tables)
                 sql.ExecCommand2("insert into " + table + " (ss_no) values ('111-22-3333')");
@@ -49,10 +49,10 @@ namespace QeDataNet.Tests
         [Fact]
         public void SysloginPasswordsAreStoredEncrypted()
         {
-            SqlSelect sql = StandIn.Connect("j13");
+            SqlSelect sql = StandIn.Connect("logins");
             sql.ExecCommand2("insert into syslogin (password) values ('se,cret')");
             Assert.Equal("se,cret", sql.decryptHex((string)sql.SimpleSelect("select password from syslogin").Rows[0][0]));
-            sql.UpdateTable(StandIn.Login, "j13", "update syslogin set password='changed' where link = 1");
+            sql.UpdateTable(StandIn.Login, "logins", "update syslogin set password='changed' where link = 1");
             Assert.Equal("changed", sql.decryptHex((string)sql.SimpleSelect("select password from syslogin").Rows[0][0]));
         }
     }

@@ -10,7 +10,7 @@ namespace QeDataNet.Tests
         [Fact]
         public void UpdateTableSavesChangedAndAddedRowsThroughTheView()
         {
-            SqlSelect sql = StandIn.Connect("j7");
+            SqlSelect sql = StandIn.Connect("view");
             foreach (string row in new[] { "('D1', 'Cole')", "('D2', 'Dunn')", "('D3', 'Eck')" })
                 sql.ExecCommand2("insert into drname (dr_id, last_name) values " + row);
             DataTable changes = sql.SimpleSelect("select link, dr_id, last_name from drname where link = 2");
